@@ -27,7 +27,9 @@ namespace NgDataCollector.Tests
         public CollectedRun()
         {
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:8085");
             Start(Path.Combine(Stubs, "sqlserver", "server.py"), 1433);
+            Start(Path.Combine(Stubs, "speedtest", "server.py"), 8085);
 
             using (var form = new MainForm())
             {
