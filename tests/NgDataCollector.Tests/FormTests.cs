@@ -48,7 +48,12 @@ namespace NgDataCollector.Tests
         {
             using (var form = new ConnectionForm("(local)", "SQLNG", "sa", "secret"))
             {
-                form.Shown += (sender, e) => Private.Field<Button>(form, button).PerformClick();
+                form.Shown += (sender, e) =>
+                {
+                    Private.Field<Button>(form, button).PerformClick();
+                    // A button that does not close the dialog ends it with Abort instead of hanging.
+                    if (form.DialogResult == DialogResult.None) form.DialogResult = DialogResult.Abort;
+                };
                 Assert.Equal(expected, form.ShowDialog());
             }
         }
