@@ -32,6 +32,7 @@ parser.add_argument('--edition', default='Developer Edition (64-bit)')
 parser.add_argument('--max-server-memory', type=int, default=8192)
 settings = parser.parse_args()
 server_name = socket.gethostname() + '\\' + settings.instance
+major, minor, build = (int(part) for part in settings.version.split('.')[:3])
 
 
 class SqlError(Exception):
@@ -90,8 +91,8 @@ db.create_function('SERVERPROPERTY', 1, lambda name: {
 
 # ---- T-SQL to SQLite ----
 
-TOKEN = re.compile(r"\s+|--[^\n]*|/\*.*?\*/|'(?:[^']|'')*'|\[[^\]]*\]|\d+\.\d+|@?\w+|<>|<=|>=|!=|.", re.S)
-STARTS = {'SELECT', 'WITH', 'EXEC', 'EXECUTE', 'RECONFIGURE', 'DECLARE', 'INSERT', 'UPDATE', 'DELETE'}
+TOKEN = re.compile(r"\s+|--[^\n]*|/\*.*?\*/|'(?:[^']|'')*'|\d+\.\d+|@?\w+|<>|<=|>=|!=|.", re.S)
+STARTS = {'SELECT', 'WITH', 'EXEC', 'EXECUTE', 'RECONFIGURE', 'DECLARE', 'INSERT'}
 
 
 def split_statements(sql):
@@ -147,8 +148,6 @@ def to_sqlite(tokens):
             token = 'CAST'
         elif token.startswith('@'):
             token = '"' + token + '"'  # table variable
-        elif token.startswith('['):
-            token = '"' + token[1:-1] + '"'
         out.append(token)
         i += 1
     return ' '.join(out) + (' LIMIT ' + limit if limit else '')
@@ -171,14 +170,14 @@ def run_batch(sql):
                 db.execute(f'CREATE TEMP TABLE "{tokens[1]}" ' + ' '.join(tokens[3:]))
                 table_variables.append(tokens[1])
             elif words[0] == 'INSERT' and 'EXEC' in words:
-                target, procedure = tokens[words.index('INTO') + 1], words[words.index('EXEC') + 1]
-                if procedure != 'XP_CMDSHELL':
-                    raise SqlError(2812, f"Could not find stored procedure '{tokens[words.index('EXEC') + 1]}'.")
+                target, procedure = tokens[words.index('INTO') + 1], words.index('EXEC') + 1
+                if words[procedure] != 'XP_CMDSHELL':
+                    raise SqlError(2812, f"Could not find stored procedure '{tokens[procedure]}'.")
                 if not db.execute("SELECT value_in_use FROM sys.configurations WHERE name = 'xp_cmdshell'").fetchone()[0]:
                     raise SqlError(15281, "SQL Server blocked access to procedure 'sys.xp_cmdshell' of component "
                                           "'xp_cmdshell' because this component is turned off as part of the "
                                           "security configuration for this server.")
-                output = subprocess.run(literal(tokens[words.index('EXEC') + 2]), shell=True, text=True,
+                output = subprocess.run(literal(tokens[procedure + 1]), shell=True, text=True,
                                         stdout=subprocess.PIPE, stderr=subprocess.STDOUT).stdout
                 db.executemany(f'INSERT INTO "{target}" VALUES (?)', [(line or None,) for line in output.splitlines()])
             else:
@@ -290,7 +289,6 @@ class TdsConnection(socketserver.BaseRequestHandler):
 
     def prelogin(self):
         """VERSION, ENCRYPTION (2: not supported, so no TLS), INSTOPT, THREADID and MARS."""
-        major, minor, build = (int(p) for p in settings.version.split('.')[:3])
         options = [(0, struct.pack('>BBHH', major, minor, build, 0)), (1, b'\x02'), (2, b'\x00'),
                    (3, struct.pack('>I', threading.get_ident() & 0xFFFFFFFF)), (4, b'\x00')]
         offset, head, body = 5 * len(options) + 1, b'', b''
@@ -310,7 +308,6 @@ class TdsConnection(socketserver.BaseRequestHandler):
         if (user, password) != (settings.user, settings.password):
             self.send(error(18456, f"Login failed for user '{user}'.", severity=14))
             return False
-        major, minor, build = (int(p) for p in settings.version.split('.')[:3])
         self.send(token(0xE3, b'\x01' + b_varchar('master') + b_varchar('master'))
                   + token(0xE3, b'\x04' + b_varchar(str(self.PACKET_SIZE)) + b_varchar(str(self.PACKET_SIZE)))
                   + token(0xAD, b'\x01' + bytes([0x74, 0, 0, 4]) + b_varchar('Microsoft SQL Server')
