@@ -274,6 +274,9 @@ namespace NgDataCollector
             _sqlRamDisplay = GetScalarData("\r\n                SELECT \r\n                    CASE \r\n                        WHEN CONVERT(INT, value_in_use) = 2147483647 THEN 'Ilimitado'\r\n                        ELSE CAST(ROUND(CONVERT(INT, value_in_use) / 1024, 2) AS VARCHAR) + ' GB'\r\n                    END AS MaxMemory\r\n                FROM sys.configurations\r\n                WHERE name = 'max server memory (MB)';", "Falha ao Coletar");
 
             _windowsVersion = GetScalarData("\r\n                    EXEC sp_configure 'show advanced options', 1\r\n                    RECONFIGURE\r\n\r\n                    EXEC sp_configure 'xp_cmdshell', 1\r\n                    RECONFIGURE\r\n\r\n                    DECLARE @Resultado TABLE (Linha NVARCHAR(255))\r\n\r\n                    INSERT INTO @Resultado\r\n                    EXEC xp_cmdshell 'wmic os get caption, OSArchitecture'\r\n\r\n                    SELECT top 1 LTRIM(RTRIM(Linha)) AS VersaoWindows\r\n                    FROM @Resultado\r\n                    WHERE Linha IS NOT NULL \r\n                      AND Linha NOT LIKE '%Caption%' \r\n                      AND Linha NOT LIKE '' \r\n\r\n                      EXEC sp_configure 'xp_cmdshell', 0\r\n                    RECONFIGURE\r\n                    ;", "Falha ao Coletar");
+            // The batch above leaves the advanced options on, and xp_cmdshell too when it stops
+            // before its last lines. Both are turned off again on a connection of their own.
+            GetScalarData("EXEC sp_configure 'xp_cmdshell', 0 RECONFIGURE EXEC sp_configure 'show advanced options', 0 RECONFIGURE", 0);
 
             AppendLog("Coletando informações do sistema operacional e hardware...");
             GetSystemInfo();

@@ -50,6 +50,17 @@ namespace NgDataCollector.Tests
         }
 
         [Fact]
+        public void CollectingLeavesXpCmdshellAndTheAdvancedOptionsOff()
+        {
+            using (var form = new MainForm())
+            {
+                var getScalarData = typeof(MainForm).GetMethod("GetScalarData", BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(typeof(int));
+
+                Assert.Equal(0, getScalarData.Invoke(form, new object[] { "SELECT SUM(value_in_use) FROM sys.configurations WHERE name IN ('xp_cmdshell', 'show advanced options')", -1 }));
+            }
+        }
+
+        [Fact]
         public void GetScalarDataGivesItsDefaultForAFailingQuery()
         {
             using (var form = new MainForm())
