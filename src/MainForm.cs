@@ -446,7 +446,9 @@ namespace NgDataCollector
 
                 Stopwatch sw = Stopwatch.StartNew();
 
-                using (var fs = File.OpenRead(tempFile))
+                // 0x20000000 is FILE_FLAG_NO_BUFFERING: the file just written is still in the OS
+                // cache, so without it the read would time memory, not the disk.
+                using (var fs = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, (FileOptions)0x20000000))
                 {
                     byte[] bufferLeitura = new byte[1024 * 1024];
                     while (fs.Read(bufferLeitura, 0, bufferLeitura.Length) > 0) { }
@@ -485,10 +487,11 @@ namespace NgDataCollector
                 rnd.NextBytes(bufferGrande);
 
                 // The timing covers opening, writing 1024 buffers of 1 MB and closing the file.
-                // The same random buffer is reused for every write.
+                // The same random buffer is reused for every write. WriteThrough makes each write
+                // reach the disk instead of ending in the OS cache.
                 Stopwatch sw = Stopwatch.StartNew();
 
-                using (var fs = File.OpenWrite(tempFile))
+                using (var fs = new FileStream(tempFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
                 {
                     for (int i = 0; i < tamanhoArquivoMB; i++)
                     {
