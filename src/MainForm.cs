@@ -372,9 +372,8 @@ namespace NgDataCollector
                 {
                     totalBytes += Convert.ToInt64(obj["Size"]);
                 }
-                // Integer division truncates to whole GB before the value becomes a double. For
-                // example, 500,107,862,016 bytes gives 465, not 465.76.
-                _diskTotalGB = (totalBytes / (1024L * 1024 * 1024));
+                // For example, 500,107,862,016 bytes gives 465.76.
+                _diskTotalGB = (totalBytes / (1024.0 * 1024 * 1024));
             }
             catch (Exception ex)
             {
