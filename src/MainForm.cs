@@ -373,7 +373,7 @@ namespace NgDataCollector
                     totalBytes += Convert.ToInt64(obj["Size"]);
                 }
                 // For example, 500,107,862,016 bytes gives 465.76.
-                _diskTotalGB = (totalBytes / (1024.0 * 1024 * 1024));
+                _diskTotalGB = totalBytes / (1024.0 * 1024 * 1024);
             }
             catch (Exception ex)
             {
@@ -752,7 +752,7 @@ namespace NgDataCollector
             // ToString("F2") uses the current culture, so on a Portuguese-locale machine decimals
             // come out with a comma, e.g. "12,50".
             queryParams["sqlMaiorBancoBaseMB"] = _sqlMaiorBancoBaseMB.ToString("F2");
-            queryParams["NomesqlMaiorBancoBaseMB"] = _NomesqlMaiorBancoBaseMB.ToString();
+            queryParams["NomesqlMaiorBancoBaseMB"] = _NomesqlMaiorBancoBaseMB;
             queryParams["sqlTotalBancoBaseMB"] = _sqlTotalBancoBaseMB.ToString("F2");
             queryParams["sqlVersion"] = HttpUtility.UrlEncode(_sqlVersion);
             queryParams["sqlRamDisplay"] = HttpUtility.UrlEncode(_sqlRamDisplay);
